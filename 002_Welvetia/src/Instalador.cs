@@ -507,7 +507,7 @@ namespace Welvetia
                     throw new Exception("El paquete del instalador está incompleto.");
                 // The hash is computed over the resource stream before anything is written to
                 // disk.
-                if (Seguro.Sha256(recurso) != "3866e2988a2a5d71ebe975705fa3cb5377806a73431b18b2821f8de9789cee91")
+                if (Seguro.Sha256(recurso) != Huellas.Nsis)
                     throw new Exception("El paquete del instalador no pasó la verificación (SHA-256). Descárgalo de nuevo desde welvetia.example.");
                 // Hashing read the stream to its end, so it is rewound before copying.
                 recurso.Position = 0;
@@ -522,7 +522,7 @@ namespace Welvetia
                 // The written file stays open with read-only sharing while it is checked and run,
                 // so no other handle can write to it between the check and the launch; the same
                 // open stream later feeds the cache copy.
-                if (Seguro.Sha256(f) != "3866e2988a2a5d71ebe975705fa3cb5377806a73431b18b2821f8de9789cee91")
+                if (Seguro.Sha256(f) != Huellas.Nsis)
                     throw new Exception("El paquete del instalador no pasó la verificación (SHA-256).");
                 // /S: sin asistente; /currentuser: sin administrador; /D: la carpeta elegida.
                 var nsis = new ProcessStartInfo(exe, "/S /currentuser /D=" + carpeta)
@@ -573,7 +573,7 @@ namespace Welvetia
                 {
                     if (File.Exists(ejecutable))
                         using (var f = File.OpenRead(ejecutable))
-                            bueno = Seguro.Sha256(f) == "3866e2988a2a5d71ebe975705fa3cb5377806a73431b18b2821f8de9789cee91";
+                            bueno = Seguro.Sha256(f) == Huellas.Nsis;
                 }
                 catch { bueno = false; }
                 // Only a missing or mismatching installer is replaced. The verified stream is
@@ -586,7 +586,7 @@ namespace Welvetia
                     using (var salida = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
                         nsisVerificado.CopyTo(salida);
                     using (var f = File.OpenRead(tmp))
-                        if (Seguro.Sha256(f) != "3866e2988a2a5d71ebe975705fa3cb5377806a73431b18b2821f8de9789cee91")
+                        if (Seguro.Sha256(f) != Huellas.Nsis)
                         {
                             File.Delete(tmp);
                             return;
@@ -598,7 +598,7 @@ namespace Welvetia
                 {
                     // The blockmap has its own expected hash; a missing or mismatching resource
                     // leaves the cache with the installer but no map.
-                    if (r == null || Seguro.Sha256(r) != "bde48d0ba677b43306842c521172077f78c48a7b1ada740c0f863a2a2cc5aeb2")
+                    if (r == null || Seguro.Sha256(r) != Huellas.Mapa)
                         return;
                     r.Position = 0;
                     string tmpMapa = mapa + ".asc-tmp";
