@@ -45,7 +45,7 @@ namespace Welvetia.Pruebas
             });
         }
 
-        /// <summary>Presses OK in the folder dialog, which opens at the parent of the current folder.</summary>
+        /// <summary>Picks the parent of the default folder in Mono's folder dialog and presses OK.</summary>
         static void CambiarCarpeta(Form f)
         {
             var reloj = new Timer { Interval = 300 };
@@ -54,7 +54,11 @@ namespace Welvetia.Pruebas
                 Form dialogo = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x != f && x.Visible);
                 if (dialogo == null) return;
                 reloj.Stop();
-                ((Button)dialogo.AcceptButton).PerformClick();
+                const BindingFlags campo = BindingFlags.NonPublic | BindingFlags.Instance;
+                TreeView arbol = dialogo.Controls.OfType<TreeView>().Single();
+                object fbd = arbol.GetType().GetField("parentDialog", campo).GetValue(arbol);
+                fbd.GetType().GetField("selectedPath", campo).SetValue(fbd, Path.GetDirectoryName(Ui.PorDefecto));
+                dialogo.DialogResult = DialogResult.OK;
             };
             reloj.Start();
             Ui.Pulsar(f, "Cambiar…");
