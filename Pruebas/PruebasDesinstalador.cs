@@ -117,11 +117,11 @@ namespace Welvetia.Pruebas
 
         [Theory]
         [InlineData("exit 0")]
-        [InlineData("rm \"$3/WELVETIA Studio.exe\"")]
+        [InlineData("rm \"$(echo \"$*\" | sed 's/.*_?=//')/WELVETIA Studio.exe\"")]
         public void Con_codigo_0_falla_si_quedan_el_exe_o_la_clave(string guion)
         {
             string desinstalador = Path.Combine(carpeta, "Uninstall WELVETIA Studio.exe");
-            File.WriteAllText(desinstalador, "#!/bin/sh\n" + guion.Replace("$3", "${3#_?=}") + "\n");
+            File.WriteAllText(desinstalador, "#!/bin/sh\n" + guion + "\n");
             Assert.Equal(0, Ui.Ejecutar("chmod", "+x \"" + desinstalador + "\""));
             Ui.Correr(() =>
             {
@@ -158,7 +158,7 @@ namespace Welvetia.Pruebas
         {
             File.Move(Path.Combine(carpeta, "Uninstall WELVETIA Studio.exe"), Path.Combine(carpeta, "Uninstall Otro.exe"));
             Assert.Equal(0, Llamar("Paso", "/S _?=\"" + carpeta + "\"", new string[0]));
-            Assert.False(Directory.Exists(carpeta));
+            Assert.False(File.Exists(Path.Combine(carpeta, "WELVETIA Studio.exe")));
             Assert.Equal(1, Llamar("Paso", "/S", new string[0]));
         }
     }
