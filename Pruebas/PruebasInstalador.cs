@@ -95,14 +95,13 @@ namespace Welvetia.Pruebas
                 var f = Abrir();
                 HastaCarpeta(f);
                 Ui.Pulsar(f, "Instalar");
-                string temporal = (string)typeof(Instalador).GetField("temporal", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
                 Ui.Esperar(() => Ui.Muestra(f, "¡Listo!"));
                 foreach (string exe in new[] { "WELVETIA Studio.exe", "Uninstall WELVETIA Studio.exe", "Desinstalador.exe" })
                     Assert.True(File.Exists(Path.Combine(Ui.PorDefecto, exe)), exe);
                 Assert.True(Ui.HayClave(Ui.Clave) && Ui.HayClave(Ui.Desinstalacion));
                 string cache = Path.Combine(Ui.Datos, "welvetia-studio-desktop-updater");
                 Assert.True(File.Exists(Path.Combine(cache, "installer.exe")) && File.Exists(Path.Combine(cache, "current.blockmap")));
-                temporal = (string)typeof(Instalador).GetField("temporal", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                string temporal = (string)typeof(Instalador).GetField("temporal", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
                 Assert.False(Directory.Exists(temporal));
             });
         }
