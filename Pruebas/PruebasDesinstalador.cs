@@ -142,6 +142,9 @@ namespace Welvetia.Pruebas
             Assert.Equal(0, Ui.Ejecutar(copia, "/S _?=" + carpeta));
             Assert.False(Directory.Exists(carpeta));
             Assert.Equal(1, Ui.Ejecutar(copia, "/S _?=" + carpeta));
+            Ui.InstalarPaquete(carpeta);
+            Assert.Equal(0, Ui.Ejecutar(exe, "/S"));
+            Assert.False(Directory.Exists(carpeta));
         }
 
         [Fact]

@@ -5,8 +5,8 @@
  * and --tmp, so the window runs from outside the folder being removed. The relaunched copy shows a
  * confirmation screen, an optional step to close the app, a progress screen and a result screen,
  * each built by replacing the panel through Pantalla. A /S argument skips all of this: Paso passes
- * the untouched command line to a temporary copy of the NSIS uninstaller and returns its exit
- * code.
+ * the command line, with _?= of this exe's folder added when missing, to a temporary copy of the
+ * NSIS uninstaller and returns its exit code.
  */
 using System;
 using System.Diagnostics;
@@ -132,7 +132,7 @@ namespace Welvetia
 
         /// <summary>Modo silencioso: busca el desinstalador de NSIS en la carpeta indicada con _?=
         /// (o, si no lo hay, junto a este exe), lo copia a una carpeta temporal, lo lanza con los
-        /// mismos argumentos y devuelve su código de salida.</summary>
+        /// mismos argumentos (con _?= de esa carpeta si faltaba) y devuelve su código de salida.</summary>
         static int Paso(string crudos, string[] args)
         {
             string forzado = null;
@@ -143,7 +143,10 @@ namespace Welvetia
             if (i >= 0) forzado = crudos.Substring(i + muro.Length).Trim().Trim('"');
 
             if (forzado == null)
+            {
                 forzado = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                crudos += " " + muro + forzado;
+            }
 
             string desinstalador = Path.Combine(forzado, "Uninstall WELVETIA Studio.exe");
             if (!File.Exists(desinstalador))
@@ -163,8 +166,8 @@ namespace Welvetia
                 string copia = Path.Combine(temporal, "desinstalar-nsis.exe");
                 File.Copy(desinstalador, copia);
 
-                // The NSIS copy receives the same raw arguments, /S and _?= included, so it
-                // uninstalls the folder that was asked for.
+                // The NSIS copy receives the same raw arguments, /S and _?= included (added above
+                // when missing), so it uninstalls the folder that was asked for.
                 ProcessStartInfo si = new ProcessStartInfo(copia, crudos);
                 si.UseShellExecute = false;
                 si.CreateNoWindow = true;

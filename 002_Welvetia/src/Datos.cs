@@ -1,6 +1,6 @@
 /*
  * The texts of the installer's features screen: what the app brings, and what is new in 1.2.35.
- * A line of Novedades that starts with # is left out of the list.
+ * A line of Novedades that starts with # is shown as a heading.
  */
 namespace Welvetia
 {

@@ -189,9 +189,7 @@ namespace Welvetia
                     int yy = 8;
                     foreach (string n in Datos.Novedades)
                     {
-                        // Lines starting with # are left out of the list.
-                        if (n.StartsWith("#"))
-                            continue;
+                        // Lines starting with # are shown as headings.
                         var t = new Texto(n.StartsWith("#") ? n.TrimStart('#', ' ') : "•  " + n,
                                           n.StartsWith("#") ? Tema.Fuerte(14) : Tema.Cuerpo(14),
                                           n.StartsWith("#") ? Tema.Lila : Tema.Suave)
@@ -417,6 +415,7 @@ namespace Welvetia
             // As a background thread, it does not keep the process running on its own after the
             // message loop ends.
             hilo.IsBackground = true;
+            ejecutando = false;
             hilo.Start();
             double copiado = 0;
             // vacio means the target is treated as empty. It is true for a fresh install or a
@@ -530,15 +529,15 @@ namespace Welvetia
                     UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = temporal,
                     WindowStyle = ProcessWindowStyle.Hidden,
                 };
-                // ejecutando is true only while the package runs; during that time the timer
-                // tracks copying instead of showing the hash stage.
+                // ejecutando turns true once the package runs and stays so, cache seeding included,
+                // until Instalar clears it for the next attempt; the timer then tracks copying
+                // instead of showing the hash stage.
                 ejecutando = true;
                 int codigo;
                 using (Process p = Process.Start(nsis))
                 {
                     // This blocks the worker thread, not the UI, until the package exits.
                     p.WaitForExit();
-                    ejecutando = false;
                     codigo = p.ExitCode;
                 }
                 // The cache is seeded only after exit code 0, using the still-open, verified file.
