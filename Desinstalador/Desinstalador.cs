@@ -4,9 +4,9 @@
  * registry record, copies its own exe to a temporary folder and relaunches that copy with --desde
  * and --tmp, so the window runs from outside the folder being removed. The relaunched copy shows a
  * confirmation screen, an optional step to close the app, a progress screen and a result screen,
- * each built by replacing the panel through Pantalla. A /S argument skips all of this: Paso passes
- * the command line, with _?= of this exe's folder added when missing, to a temporary copy of the
- * NSIS uninstaller and returns its exit code.
+ * each built by replacing the panel through Pantalla. A /S argument skips all of this:
+ * ModoSilencioso passes the command line, with _?= of this exe's folder added when missing, to a
+ * temporary copy of the NSIS uninstaller and returns its exit code.
  */
 using System;
 using System.Diagnostics;
@@ -46,12 +46,13 @@ namespace Welvetia
         {
             Seguro.Endurecer();
 
-            // The raw text is kept because args has already been split and unquoted, and Paso must
-            // pass on exactly what it received, including an _?= path that contains spaces.
+            // The raw text is kept because args has already been split and unquoted, and
+            // ModoSilencioso must pass on exactly what it received, including an _?= path that
+            // contains spaces.
             string crudos = ArgumentosCrudos(Environment.CommandLine);     // los args intactos
             // Any /S argument wins over --desde and --tmp and never opens a window.
             foreach (string a in args)
-                if (a == "/S") return Paso(crudos, args);
+                if (a == "/S") return ModoSilencioso(crudos, args);
 
             string desde = null, tmp = null;
             // Each flag takes the following argument as its value, so a flag in last position with
@@ -133,19 +134,19 @@ namespace Welvetia
         /// <summary>Modo silencioso: busca el desinstalador de NSIS en la carpeta indicada con _?=
         /// (o, si no lo hay, junto a este exe), lo copia a una carpeta temporal, lo lanza con los
         /// mismos argumentos (con _?= de esa carpeta si faltaba) y devuelve su código de salida.</summary>
-        static int Paso(string crudos, string[] args)
+        static int ModoSilencioso(string crudos, string[] args)
         {
             string forzado = null;
-            const string muro = "_?=";
-            int i = crudos.IndexOf(muro, StringComparison.Ordinal);
+            const string prefijo = "_?=";
+            int i = crudos.IndexOf(prefijo, StringComparison.Ordinal);
             // Everything after _?= up to the end of the line is taken as the folder, following the
             // NSIS rule that _?= comes last. Example: "/S _?=\"C:\App\"" gives C:\App.
-            if (i >= 0) forzado = crudos.Substring(i + muro.Length).Trim().Trim('"');
+            if (i >= 0) forzado = crudos.Substring(i + prefijo.Length).Trim().Trim('"');
 
             if (forzado == null)
             {
                 forzado = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                crudos += " " + muro + forzado;
+                crudos += " " + prefijo + forzado;
             }
 
             string desinstalador = Path.Combine(forzado, "Uninstall WELVETIA Studio.exe");

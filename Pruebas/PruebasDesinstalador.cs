@@ -157,12 +157,12 @@ namespace Welvetia.Pruebas
         }
 
         [Fact]
-        public void Paso_toma_la_carpeta_tras_el_muro_y_un_unico_Uninstall()
+        public void ModoSilencioso_toma_la_carpeta_tras_el_prefijo_y_un_unico_Uninstall()
         {
             File.Move(Path.Combine(carpeta, "Uninstall WELVETIA Studio.exe"), Path.Combine(carpeta, "Uninstall Otro.exe"));
-            Assert.Equal(0, Llamar("Paso", "/S _?=\"" + carpeta + "\"", new string[0]));
+            Assert.Equal(0, Llamar("ModoSilencioso", "/S _?=\"" + carpeta + "\"", new string[0]));
             Assert.False(File.Exists(Path.Combine(carpeta, "WELVETIA Studio.exe")));
-            Assert.Equal(1, Llamar("Paso", "/S", new string[0]));
+            Assert.Equal(1, Llamar("ModoSilencioso", "/S", new string[0]));
         }
     }
 }
