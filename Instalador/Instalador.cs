@@ -18,7 +18,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Drawing;
 using System.Windows.Forms;
-using Welvetia;
 using Microsoft.Win32;
 
 namespace Welvetia
@@ -115,8 +114,7 @@ namespace Welvetia
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(
                 @"Software\d61d035a-67ef-5de8-a5c8-587b5c8f2deb"))
             {
-                object d = k == null ? null : k.GetValue("InstallLocation");
-                string donde = d as string;
+                string donde = k == null ? null : k.GetValue("InstallLocation") as string;
                 // The registry location is accepted only if the executable still exists there, so
                 // a stale entry leaves the default. Trailing backslashes are trimmed so later
                 // Path.Combine and GetDirectoryName calls see a plain path.
@@ -342,17 +340,17 @@ namespace Welvetia
                       Tema.Cuerpo(16), Tema.Suave, 18);
                 var atras = new Boton("Volver", false);
                 atras.Click += (a, b) => Carpeta();
-                var cerrar = new Boton("Cerrar la app y continuar", true);
-                cerrar.Click += (a, b) =>
+                var cerrarApp = new Boton("Cerrar la app y continuar", true);
+                cerrarApp.Click += (a, b) =>
                 {
                     // Both buttons are disabled first, so a second click can't start another close
                     // or install.
-                    cerrar.Enabled = false;
+                    cerrarApp.Enabled = false;
                     atras.Enabled = false;
                     Seguro.CerrarApp(exe);
                     Instalar();
                 };
-                Botones(p, cerrar, atras);
+                Botones(p, cerrarApp, atras);
             });
         }
 
